@@ -1,0 +1,20 @@
+using System.Text;
+using System.IO;
+using System.Runtime.Serialization.Json;
+using Zenbedor.model;
+
+namespace Zenbedor.lib
+{
+    public class WebResponseParser
+    {
+        public static ZenbedorWebResponse deserializeString(string jsonString)
+        {
+            using (MemoryStream ms1 = new MemoryStream(Encoding.Unicode.GetBytes(jsonString)))
+            {
+                DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(ZenbedorWebResponse));
+                ZenbedorWebResponse jsonResult = (ZenbedorWebResponse)serializer.ReadObject(ms1);
+                return jsonResult;
+            }
+        }
+    }
+}
