@@ -92,6 +92,15 @@ namespace Zenbedor
         }
 
         /// <summary>
+        /// Hands on the PaymentEventArgs that the page or the status check raised; null for other
+        /// event arguments.
+        /// </summary>
+        public static PaymentEventArgs GetPaymentEvent(EventArgs e)
+        {
+            return e as PaymentEventArgs;
+        }
+
+        /// <summary>
         /// Returns the first value whose key matches exactly. Returns null when nothing matches or
         /// there is no data.
         /// </summary>
