@@ -90,8 +90,7 @@ namespace FendaRio.lib
             else
             {
                 List<PendingPayment> list = new List<PendingPayment>();
-                // The first payment stored under a new key gets no creation time here, unlike
-                // later additions.
+                payment.created = DateTime.Now;
                 list.Add(payment);
                 settings.Add(paymentsSettingKey, list);
             }
