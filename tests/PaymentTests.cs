@@ -34,7 +34,7 @@ namespace Tests
         public GatewayFixture()
         {
             this.Domain = "http://127.0.0.1:" + FreePort();
-            this.Gateway = new Gateway(new Uri(this.Domain).Port);
+            this.Gateway = new Gateway(new Uri(this.Domain).Port, null);
             this.Gateway.Start();
         }
 

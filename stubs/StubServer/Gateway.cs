@@ -1,4 +1,4 @@
-// Stand-in for the payment gateway: a small HTTP server on 127.0.0.1.
+// Stand-in for the payment gateway and the notice service: a small HTTP server on 127.0.0.1.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +14,7 @@ namespace StubServer
         public const string APIPath = "/api/in-app-payments/windows/1/";
 
         private HttpListener listener = new HttpListener();
+        private string noticesFile;
         private Dictionary<string, Dictionary<string, object>> payments = new Dictionary<string, Dictionary<string, object>>();
 
         /// <summary>
@@ -21,14 +22,15 @@ namespace StubServer
         /// </summary>
         public List<KeyValuePair<string, string>> Stats = new List<KeyValuePair<string, string>>();
 
-        public Gateway(int port)
+        public Gateway(int port, string noticesFile)
         {
+            this.noticesFile = noticesFile;
             this.listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         }
 
         public static void Main(string[] args)
         {
-            Gateway gateway = new Gateway(int.Parse(args[0]));
+            Gateway gateway = new Gateway(int.Parse(args[0]), args.Length > 1 ? args[1] : null);
             gateway.Start();
             Console.WriteLine("listening on http://127.0.0.1:" + args[0]);
             Thread.Sleep(Timeout.Infinite);
@@ -124,6 +126,10 @@ namespace StubServer
                     this.Stats.Add(new KeyValuePair<string, string>(publicID, stats));
                 }
                 body = "{}";
+            }
+            else if (context.Request.HttpMethod == "GET" && path == "/notices" && this.noticesFile != null)
+            {
+                body = File.ReadAllText(this.noticesFile);
             }
 
             if (body == null)
