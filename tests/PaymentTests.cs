@@ -4,11 +4,13 @@ using System.IO;
 using System.IO.IsolatedStorage;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Xml;
 using FendaRio;
 using FendaRio.lib;
 using Microsoft.Phone.Controls;
@@ -220,6 +222,9 @@ namespace Tests
             Assert.Equal("conv-1", closed.public_id);
 
             Notify("statusChange", "status", "ok", "amount", "5");
+            // The delayed Completed still comes after a collection.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             Assert.Single(this.completed);
             WaitFor(() => this.completed.Count == 2);
             Assert.Equal("ok", this.completed[1].status);
@@ -297,6 +302,9 @@ namespace Tests
             Assert.Equal(-1, PaymentStorage.Instance.PaymentInPendingList(new PendingPayment { public_id = "pend-cancelled" }));
 
             Thread.Sleep(100);
+            // The retry still runs after a collection.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             this.stub.Gateway.SetPayment("pend-retry", "failed", false, null, null);
             WaitFor(() => this.completed.Count == 2);
             Assert.Equal("pend-retry", this.completed[1].public_id);
@@ -338,6 +346,8 @@ namespace Tests
                 store.DeleteFile(statsFile);
             }
             Payment payment = this.Start();
+            payment.AddParameter("product", "Coins");
+            payment.AddParameter("product", "Gems");
             payment.Show();
             Notify("paymentInit", "public_id", "stats-1");
             this.frame.GoBack();
@@ -346,15 +356,35 @@ namespace Tests
             // Not uploaded where the gateway answers no 200.
             new MainViewModel().baseDomain = this.stub.Domain + "/missing";
             this.Start();
-            Thread.Sleep(300);
+            Thread.Sleep(1000);
             Assert.Contains("stats-1", StatsFileText());
 
             new MainViewModel().baseDomain = this.stub.Domain;
             this.Start();
+            // The file is read once the upload is in and its removal written.
+            WaitFor(() => this.stub.Gateway.Stats.Exists(s => s.Key == "stats-1"));
+            Thread.Sleep(200);
             WaitFor(() => !StatsFileText().Contains("stats-1"));
             KeyValuePair<string, string> sent = Assert.Single(this.stub.Gateway.Stats, s => s.Key == "stats-1");
             Assert.Contains("\"service_id\":\"svc-1\"", sent.Value);
             Assert.Contains("Close payment page", sent.Value);
+            Assert.Contains("\"Value\":\"Gems\"", sent.Value);
+
+            // Two sessions for one payment, as stored while an upload was running: both are sent.
+            List<PaymentSession> sessions = new List<PaymentSession>();
+            foreach (string action in new[] { "first copy", "second copy" })
+            {
+                sessions.Add(new PaymentSession { i = new PaymentInfo { id = "stats-2" }, l = new List<PaymentEvent> { new PaymentEvent { e = action } } });
+            }
+            using (Stream file = store.OpenFile(statsFile, FileMode.Create))
+            using (XmlWriter writer = XmlWriter.Create(file))
+            {
+                new DataContractSerializer(typeof(List<PaymentSession>)).WriteObject(writer, sessions);
+            }
+            this.Start();
+            WaitFor(() => this.stub.Gateway.Stats.FindAll(s => s.Key == "stats-2").Count == 2);
+            Assert.Contains(this.stub.Gateway.Stats, s => s.Value.Contains("first copy"));
+            Assert.Contains(this.stub.Gateway.Stats, s => s.Value.Contains("second copy"));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Threading;
@@ -31,6 +32,11 @@ namespace Zenbedor
         }
 
         private EventHandler<PaymentEventArgs> paymentCheckCompletedHandler;
+
+        /// <summary>
+        /// Keeps each payment's retry timer referenced, so that it is not collected before it fires.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, Timer> retryTimers = new ConcurrentDictionary<string, Timer>();
 
         public void CheckPaymentStatus(string public_id)
         {
@@ -75,6 +81,7 @@ namespace Zenbedor
                 {
                     if (paymentInProgress)
                     {
+                        (result.AsyncState as HttpWebRequest).EndGetResponse(result).Close();
                         return;
                     }
 
@@ -82,6 +89,7 @@ namespace Zenbedor
                     WebResponse response = request.EndGetResponse(result);
                     DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(PendingPayment));
                     PendingPayment payment = (PendingPayment)ser.ReadObject(response.GetResponseStream());
+                    response.Close();
 
                     int paymentIndex = PaymentStorage.Instance.PaymentInPendingList(payment);
                     if (paymentIndex < 0)
@@ -91,7 +99,7 @@ namespace Zenbedor
 
                     if (payment.retry)
                     {
-                        Timer retryTimer = new Timer(this.ScheduleRetry, payment, Convert.ToInt32(payment.retry_after), Timeout.Infinite);
+                        retryTimers[payment.public_id] = new Timer(this.ScheduleRetry, payment, Convert.ToInt32(payment.retry_after), Timeout.Infinite);
                     }
                     else if (payment.status.Equals("ok") || payment.status.Equals("failed"))
                     {
@@ -152,6 +160,7 @@ namespace Zenbedor
                     DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(PendingPayment));
 
                     PendingPayment payment = (PendingPayment)ser.ReadObject(response.GetResponseStream());
+                    response.Close();
 
                     PaymentEventArgs e = new PaymentEventArgs(payment.public_id,payment.status);
                     if (payment.notify != null)

@@ -152,7 +152,7 @@ namespace FendaRio
             string asmFullName = Assembly.GetCallingAssembly().FullName;
             AssemblyName asmName = new AssemblyName(asmFullName);
             Version asmVersion = asmName.Version;
-            return asmVersion.Major + "." + asmVersion.Minor + "." + asmVersion.Revision;
+            return asmVersion.Major + "." + asmVersion.Minor + "." + asmVersion.Build;
         }
 
         protected override string GetMobileOperator()

@@ -41,6 +41,8 @@ namespace FendaRio
 
         public static event EventHandler Completed;
 
+        private Timer completedTimer;
+
         private void BrowserLoaded(object sender, RoutedEventArgs e)
         {
             // ScriptNotify is wired here rather than in the constructor so it is attached before
@@ -180,10 +182,10 @@ namespace FendaRio
                     if (args.status != null) {
                         if (args.status.Equals("ok") || args.status.Equals("failed"))
                         {
-                            // The timer reference is not kept; ScheduleCompleted runs once on a
-                            // thread pool thread after showSuccessSeconds, e.g. 3 gives a 3000 ms
-                            // delay.
-                            var timer = new Timer(ScheduleCompleted, args, PaymentPortable.ViewModel.showSuccessSeconds * 1000, Timeout.Infinite);
+                            // The timer is kept in a field so that it is not collected before it
+                            // fires; ScheduleCompleted runs once on a thread pool thread after
+                            // showSuccessSeconds, e.g. 3 gives a 3000 ms delay.
+                            this.completedTimer = new Timer(ScheduleCompleted, args, PaymentPortable.ViewModel.showSuccessSeconds * 1000, Timeout.Infinite);
                         }
                     }
                 }

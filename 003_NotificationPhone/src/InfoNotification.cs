@@ -27,7 +27,7 @@ namespace NotificationPhone
             List<InfoNotification> lst = new List<InfoNotification>();
             try
             {
-                HttpClient http = new HttpClient();
+                using HttpClient http = new HttpClient();
                 // The current time is added to the query so each call asks for a different address
                 // and a cached reply is not reused.
                 var response = await http.GetAsync(url + "?which=news&id=" + DateTime.Now);
@@ -78,7 +78,7 @@ namespace NotificationPhone
                         case CustomMessageBoxResult.LeftButton:
                             // The comparison is case-sensitive. For "App" the link is a store
                             // content identifier; any other type needs an absolute URI for the Uri
-                            // constructor.
+                            // constructor, else nothing is opened.
                             if (type == "App")
                             {
                                 try
@@ -92,9 +92,14 @@ namespace NotificationPhone
                             }
                             else
                             {
-                                WebBrowserTask webBrowserTask = new WebBrowserTask();
-                                webBrowserTask.Uri = new Uri(link);
-                                webBrowserTask.Show();
+                                try
+                                {
+                                    WebBrowserTask webBrowserTask = new WebBrowserTask();
+                                    webBrowserTask.Uri = new Uri(link);
+                                    webBrowserTask.Show();
+                                }
+                                catch(Exception ex)
+                                { }
                             }
                             break;
                         case CustomMessageBoxResult.RightButton:

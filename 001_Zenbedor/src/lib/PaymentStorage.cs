@@ -83,7 +83,7 @@ namespace Zenbedor.lib
 
         public void RemoveOutdatedPayments()
         {
-            for (int i = 0; i < GetPendingPayments().Count; i++)
+            for (int i = GetPendingPayments().Count - 1; i >= 0; i--)
             {
                 DateTime p_time = GetPendingPayments()[i].created;
                 if (GetPendingPayments()[i].created < DateTime.Now.AddDays(-1))

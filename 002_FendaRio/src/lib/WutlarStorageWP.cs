@@ -63,7 +63,7 @@ namespace FendaRio.lib
 
                 IsolatedStorageFileStream fStream = new IsolatedStorageFileStream(this.GetStorageFileFullPath(),
                     FileMode.Create, this.fileStorage);
-                using (XmlWriter wtr = XmlWriter.Create(fStream))
+                using (XmlWriter wtr = XmlWriter.Create(fStream, new XmlWriterSettings { CloseOutput = true }))
                 {
                     this.ser.WriteObject(wtr, items);
                     wtr.Close();
@@ -161,7 +161,8 @@ namespace FendaRio.lib
             List<PaymentSession> items = this.GetItems();
             if (items.Count > 0)
             {
-                this.RemoveItem(items[0]);
+                items.RemoveAt(0);
+                this.SetItems(items);
             }
         }
 

@@ -72,14 +72,13 @@ namespace FendaRio.lib.wutlar
                 session.l = new List<PaymentEvent>();
                 session.l.Add(evnt);
                 session.p = new Dictionary<string, string>();
-                // Dictionary.Add throws on a duplicate key. A repeated parameter key therefore
-                // stops the session from being stored, and the exception reaches the caller.
+                // A repeated parameter key keeps its last value.
                 List<KeyValuePair<string, string>> paymentPublicParameters = Zenbedor.PaymentPortable.ViewModel.parameters;
                 if (paymentPublicParameters != null)
                 {
                     for (int i = 0; i < paymentPublicParameters.Count; i++)
                     {
-                        session.p.Add(paymentPublicParameters[i].Key, paymentPublicParameters[i].Value);
+                        session.p[paymentPublicParameters[i].Key] = paymentPublicParameters[i].Value;
                     }
                 }
                 storage.AddItem(session);
@@ -95,7 +94,7 @@ namespace FendaRio.lib.wutlar
                 .Concat(
                      asmVersion.Major, ".",
                      asmVersion.Minor, ".",
-                     asmVersion.Revision
+                     asmVersion.Build
                 );
         }
 

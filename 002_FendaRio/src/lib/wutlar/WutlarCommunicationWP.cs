@@ -130,6 +130,7 @@ namespace FendaRio.lib.wutlar
                             this.SendDataToWutlar();
                         }
                     }
+                    resp.Close();
                 }
                 catch (Exception e)
                 {
