@@ -115,9 +115,18 @@ namespace Tests
             {
                 return "";
             }
-            using (StreamReader reader = new StreamReader(store.OpenFile(statsFile, FileMode.Open)))
+            try
             {
-                return reader.ReadToEnd();
+                using (StreamReader reader = new StreamReader(store.OpenFile(statsFile, FileMode.Open)))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+            catch (IsolatedStorageException)
+            {
+                // An upload writes the file just now.
+                Thread.Sleep(20);
+                return StatsFileText();
             }
         }
 
@@ -340,6 +349,10 @@ namespace Tests
         [Fact]
         public void StatisticsAreUploadedAndRemovedAfterTheirOk()
         {
+            // Sessions of earlier tests and runs are sent first, so that no upload of theirs
+            // rewrites the file later.
+            this.Start();
+            WaitFor(() => !StatsFileText().Contains("<PaymentSession>"));
             IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
             if (store.FileExists(statsFile))
             {
