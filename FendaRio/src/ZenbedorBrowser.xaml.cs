@@ -162,7 +162,7 @@ namespace FendaRio
                         }
                         else
                         {
-                            args.status = "cancelled";
+                            args.status = PaymentStatus.Cancelled;
                         }
                     }
                     Completed(this, args);
@@ -180,7 +180,7 @@ namespace FendaRio
                         PaymentStorage.Instance.AddPendingPayment(tempPayment);
                     }
                     if (args.status != null) {
-                        if (args.status.Equals("ok") || args.status.Equals("failed"))
+                        if (args.status.Equals(PaymentStatus.Billed) || args.status.Equals(PaymentStatus.Failed))
                         {
                             // The timer is kept in a field so that it is not collected before it
                             // fires; ScheduleCompleted runs once on a thread pool thread after
@@ -233,7 +233,7 @@ namespace FendaRio
             // The entry is saved as "pending" before the SMS screen opens, so a payment the user
             // leaves half done can still be found by its ID.
             tempPayment.public_id = PaymentPortable.CurrentPaymentPublicID;
-            tempPayment.status = "pending";
+            tempPayment.status = PaymentStatus.Pending;
             tempPayment.retry = true;
             PaymentStorage.Instance.AddPendingPayment(tempPayment);
 

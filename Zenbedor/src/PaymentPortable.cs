@@ -101,7 +101,7 @@ namespace Zenbedor
                     {
                         retryTimers[payment.public_id] = new Timer(this.ScheduleRetry, payment, Convert.ToInt32(payment.retry_after), Timeout.Infinite);
                     }
-                    else if (payment.status.Equals("ok") || payment.status.Equals("failed"))
+                    else if (payment.status.Equals(PaymentStatus.Billed) || payment.status.Equals(PaymentStatus.Failed))
                     {
                         PaymentEventArgs e = new PaymentEventArgs(payment.public_id, payment.status);
                         if (payment.notify != null)
@@ -114,7 +114,7 @@ namespace Zenbedor
                         PaymentCompleted("async", e);
 
                     }
-                    else if (payment.status.Equals("cancelled"))
+                    else if (payment.status.Equals(PaymentStatus.Cancelled))
                     {
                         PaymentStorage.Instance.RemovePendingPayment(payment);
                     }
