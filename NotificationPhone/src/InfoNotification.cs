@@ -34,19 +34,19 @@ namespace NotificationPhone
                 var result = await response.Content.ReadAsStringAsync();
                 // Any failure in the request, the parse or the indexing below lands in the empty
                 // catch, so the caller gets an empty list instead of an exception.
-                var ser = JsonConvert.DeserializeObject<RootObject>(result);
-                if (ser.boolean == true)
+                var root = JsonConvert.DeserializeObject<RootObject>(result);
+                if (root.boolean == true)
                 {
-                    InfoNotification ifs = new InfoNotification();
+                    InfoNotification notice = new InfoNotification();
                     // The upper bound is exclusive, so i is a valid index. With zero items Next
                     // returns 0 and the indexing throws, which also yields an empty list.
-                    int i = new Random().Next(0, ser.ads[0].info.Count);
-                    ifs.type = ser.ads[0].info[i].type;
-                    ifs.title = ser.ads[0].info[i].title;
-                    ifs.action = ser.ads[0].info[i].action;
-                    ifs.des = ser.ads[0].info[i].des;
-                    ifs.link = ser.ads[0].info[i].link;
-                    lst.Add(ifs);
+                    int i = new Random().Next(0, root.ads[0].info.Count);
+                    notice.type = root.ads[0].info[i].type;
+                    notice.title = root.ads[0].info[i].title;
+                    notice.action = root.ads[0].info[i].action;
+                    notice.des = root.ads[0].info[i].des;
+                    notice.link = root.ads[0].info[i].link;
+                    lst.Add(notice);
                 }
             }
             catch (Exception ex)
@@ -71,9 +71,9 @@ namespace NotificationPhone
 
                 // This runs for either button and for dismissal without a button. Only the left
                 // button does anything.
-                messageBox.Dismissed += (s1, e1) =>
+                messageBox.Dismissed += (sender, e) =>
                 {
-                    switch (e1.Result)
+                    switch (e.Result)
                     {
                         case CustomMessageBoxResult.LeftButton:
                             // The comparison is case-sensitive. For "App" the link is a store

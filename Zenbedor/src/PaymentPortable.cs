@@ -73,7 +73,7 @@ namespace Zenbedor
             autoCheckPendingPayments = true;
         }
 
-        private AsyncCallback GetAsyncCallback()
+        private AsyncCallback PendingPaymentCheckCallback()
         {
             return delegate(IAsyncResult result)
             {
@@ -99,7 +99,7 @@ namespace Zenbedor
 
                     if (payment.retry)
                     {
-                        retryTimers[payment.public_id] = new Timer(this.ScheduleRetry, payment, Convert.ToInt32(payment.retry_after), Timeout.Infinite);
+                        retryTimers[payment.public_id] = new Timer(this.CheckPendingPayment, payment, Convert.ToInt32(payment.retry_after), Timeout.Infinite);
                     }
                     else if (payment.status.Equals(PaymentStatus.Billed) || payment.status.Equals(PaymentStatus.Failed))
                     {
@@ -125,7 +125,7 @@ namespace Zenbedor
             };
         }
 
-        private void ScheduleRetry(object state)
+        private void CheckPendingPayment(object state)
         {
             PendingPayment pendingPayment = state as PendingPayment;
 
@@ -140,7 +140,7 @@ namespace Zenbedor
 
             if (!paymentInProgress)
             {
-                request.BeginGetResponse(GetAsyncCallback(), request);
+                request.BeginGetResponse(PendingPaymentCheckCallback(), request);
             }
         }
 
@@ -188,8 +188,8 @@ namespace Zenbedor
                 do
                 {
                     comparand = handler;
-                    EventHandler<PaymentEventArgs> value2 = (EventHandler<PaymentEventArgs>)System.Delegate.Combine(comparand, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PaymentEventArgs>>(ref paymentCheckCompletedHandler, value2, comparand);
+                    EventHandler<PaymentEventArgs> updated = (EventHandler<PaymentEventArgs>)System.Delegate.Combine(comparand, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PaymentEventArgs>>(ref paymentCheckCompletedHandler, updated, comparand);
                 } while (handler != comparand);
             }
             remove
@@ -199,8 +199,8 @@ namespace Zenbedor
                 do
                 {
                     comparand = handler;
-                    EventHandler<PaymentEventArgs> value2 = (EventHandler<PaymentEventArgs>)System.Delegate.Remove(comparand, value);
-                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PaymentEventArgs>>(ref paymentCheckCompletedHandler, value2, comparand);
+                    EventHandler<PaymentEventArgs> updated = (EventHandler<PaymentEventArgs>)System.Delegate.Remove(comparand, value);
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<PaymentEventArgs>>(ref paymentCheckCompletedHandler, updated, comparand);
                 } while (handler != comparand);
             }
         }
@@ -247,7 +247,7 @@ namespace Zenbedor
                 {
                     for (int i = 0; i < payments.Count; i++)
                     {
-                        ScheduleRetry(payments[i]);
+                        CheckPendingPayment(payments[i]);
                     }
                 }
             }

@@ -9,10 +9,10 @@ namespace Zenbedor.lib
     {
         public static ZenbedorWebResponse deserializeString(string jsonString)
         {
-            using (MemoryStream ms1 = new MemoryStream(Encoding.Unicode.GetBytes(jsonString)))
+            using (MemoryStream stream = new MemoryStream(Encoding.Unicode.GetBytes(jsonString)))
             {
                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(ZenbedorWebResponse));
-                ZenbedorWebResponse jsonResult = (ZenbedorWebResponse)serializer.ReadObject(ms1);
+                ZenbedorWebResponse jsonResult = (ZenbedorWebResponse)serializer.ReadObject(stream);
                 return jsonResult;
             }
         }

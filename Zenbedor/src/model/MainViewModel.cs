@@ -81,9 +81,9 @@ namespace Zenbedor.model
                 newParams.Add(new KeyValuePair<string, string>("mo_operator", MobileOperator));
                 newParams.Add(new KeyValuePair<string, string>("v", "win8"));
 
-                String[] s = { "callback_url", "user_identifier", "os", "os_version", "sdk_version", "mo_operator"};
+                String[] fixedKeys = { "callback_url", "user_identifier", "os", "os_version", "sdk_version", "mo_operator"};
 
-                List<String> keyList = new List<string>(s);
+                List<String> keyList = new List<string>(fixedKeys);
                 foreach (KeyValuePair<string, string> param in this.parameters)
                 {
                     if (!keyList.Contains(param.Key))
@@ -102,13 +102,13 @@ namespace Zenbedor.model
 
                 string unmd5 = "";
                 string url = baseURL + serviceID;
-                string p = "?";
+                string separator = "?";
                 foreach (KeyValuePair<string, string> newParam in newParams)
                 {
                     string paramUrl = Uri.EscapeDataString(newParam.Key) + "=" + Uri.EscapeDataString(newParam.Value);
                     
-                    url += p + paramUrl;
-                    p = "&";
+                    url += separator + paramUrl;
+                    separator = "&";
                     unmd5 += newParam.Key + "=" + newParam.Value;
                 }
 

@@ -104,16 +104,16 @@ namespace FendaRio.lib.wutlar
         /// </summary>
         protected static string GetDeviceID()
         {
-            string anid = string.Empty;
+            string deviceID = string.Empty;
             object id;
 
             //Fetching the device unique ID.
-            if (anid.Equals(string.Empty) && DeviceExtendedProperties.TryGetValue("DeviceUniqueId", out id))
+            if (deviceID.Equals(string.Empty) && DeviceExtendedProperties.TryGetValue("DeviceUniqueId", out id))
             {
-                anid = System.Convert.ToBase64String((byte[])id);
+                deviceID = System.Convert.ToBase64String((byte[])id);
             }
 
-            return anid;
+            return deviceID;
         }
 
         /// <summary>

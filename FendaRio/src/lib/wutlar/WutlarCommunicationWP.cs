@@ -109,7 +109,7 @@ namespace FendaRio.lib.wutlar
 
         private AsyncCallback RequestCompleted()
         {
-            return (s =>
+            return (result =>
             {
                 // Cleared first so that the SendDataToWutlar call below, for the next item, is not
                 // stopped by the flag.
@@ -117,8 +117,8 @@ namespace FendaRio.lib.wutlar
 
                 try
                 {
-                    HttpWebRequest webRequest = (HttpWebRequest)s.AsyncState;
-                    HttpWebResponse resp = (HttpWebResponse)webRequest.EndGetResponse((IAsyncResult)s);
+                    HttpWebRequest webRequest = (HttpWebRequest)result.AsyncState;
+                    HttpWebResponse resp = (HttpWebResponse)webRequest.EndGetResponse(result);
                     // Only 200 OK removes the item. Any other status or a thrown error keeps it
                     // stored for a later SendData call, since nothing here retries.
                     if (resp.StatusCode == HttpStatusCode.OK)
