@@ -163,7 +163,7 @@ namespace FendaRio
                 // Never returns null; when no operator is known, the result is empty.
                 return string.Empty;
             }
-            return operatorName.ToString();
+            return operatorName;
         }
 
     }

@@ -102,7 +102,7 @@ namespace FendaRio
 
                 // Any parse error or missing field here is swallowed by the catch below, so
                 // malformed messages are dropped silently.
-                ZenbedorWebResponse response = WebResponseParser.deserializeString(e.Value.ToString());
+                ZenbedorWebResponse response = WebResponseParser.deserializeString(e.Value);
                 
                 if (response.method.Equals("paymentInit"))
                 {

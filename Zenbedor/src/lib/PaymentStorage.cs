@@ -85,7 +85,6 @@ namespace Zenbedor.lib
         {
             for (int i = GetPendingPayments().Count - 1; i >= 0; i--)
             {
-                DateTime p_time = GetPendingPayments()[i].created;
                 if (GetPendingPayments()[i].created < DateTime.Now.AddDays(-1))
                 {
                     RemovePendingPayment(GetPendingPayments()[i]);

@@ -12,8 +12,7 @@ namespace Zenbedor.lib
             using (MemoryStream stream = new MemoryStream(Encoding.Unicode.GetBytes(jsonString)))
             {
                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(ZenbedorWebResponse));
-                ZenbedorWebResponse jsonResult = (ZenbedorWebResponse)serializer.ReadObject(stream);
-                return jsonResult;
+                return (ZenbedorWebResponse)serializer.ReadObject(stream);
             }
         }
     }

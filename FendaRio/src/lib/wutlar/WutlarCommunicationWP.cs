@@ -100,11 +100,10 @@ namespace FendaRio.lib.wutlar
 
             //Serialize the storage item and write it to the request stream.
             byte[] serializedItem = storage.GetSerializedItem(items[0]);
-            string data = Encoding.UTF8.GetString(serializedItem, 0, serializedItem.Length);
             postStream.Write(serializedItem, 0, serializedItem.Length);
             postStream.Dispose();
 
-            webRequest.BeginGetResponse(new AsyncCallback(this.RequestCompleted().Invoke), webRequest);
+            webRequest.BeginGetResponse(this.RequestCompleted(), webRequest);
         }
 
         private AsyncCallback RequestCompleted()
